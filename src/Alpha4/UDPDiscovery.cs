@@ -28,6 +28,7 @@ namespace Alpha4
         private List<TcpClient> tcpClients = new List<TcpClient>();
         byte[] discoveryResponse = Encoding.ASCII.GetBytes("{\"status\":\"ok\",\"peer_id\":\"demo-peer1\"}");
         byte[] discoveryBroadcast = Encoding.ASCII.GetBytes("{\"command\":\"hello\",\"peer_id\":\"demo-peer1\"}");
+        static string broadcastAddress = Environment.GetEnvironmentVariable("ALPHA4_BROADCAST") ?? "172.31.255.255";
 
         private static UDPDiscovery singletonInstance;
 
@@ -65,9 +66,9 @@ namespace Alpha4
             {
                 //Handshake
                 udpBroadcast.EnableBroadcast = true;
-                // Announces to one fixed subnet broadcast address; peers on other subnets never
-                // receive it.
-                udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                // Announces to the broadcast address set in ALPHA4_BROADCAST (172.31.255.255 by
+                // default); peers on other subnets never receive it.
+                udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(broadcastAddress), 9876));
                 // This thread is created but never started.
                 Thread t1 = new Thread(() => {
                     StartServer();
@@ -101,7 +102,7 @@ namespace Alpha4
                             Console.WriteLine("--- Sending data to broadcast ---");
                             Console.WriteLine($"{discoveryBroadcast} Line 68");
                             udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length,
-                                new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                                new IPEndPoint(IPAddress.Parse(broadcastAddress), 9876));
                             // Ten receivers all read the same broadcast socket, so each reply is
                             // taken by one thread; threads that get no reply stay blocked.
                             int n_of_responses = 10;
