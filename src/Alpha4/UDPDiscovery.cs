@@ -69,10 +69,10 @@ namespace Alpha4
                 // Announces to the broadcast address set in ALPHA4_BROADCAST (172.31.255.255 by
                 // default); peers on other subnets never receive it.
                 udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(broadcastAddress), 9876));
-                // This thread is created but never started.
                 Thread t1 = new Thread(() => {
                     StartServer();
                 });
+                t1.Start();
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
                 List<string?> receivedMessages = new List<string?>();

@@ -71,7 +71,7 @@ namespace Alpha4.Tests
         }
 
         [Fact]
-        public void DiscoverModeAnswersUdpHello()
+        public void DiscoverModeAnswersUdpHelloAndServesTcp()
         {
             Process program = StartProgram("1");
             try
@@ -91,6 +91,7 @@ namespace Alpha4.Tests
                     catch (SocketException) { }
                 }
                 Assert.Equal("{\"status\":\"ok\",\"peer_id\":\"demo-peer1\"}", reply);
+                Assert.Equal("", AskTcp());
             }
             finally
             {
