@@ -16,6 +16,7 @@ namespace Alpha4.Tests
 {
     public class PeerTests
     {
+        const string TestHello = "{\"command\":\"hello\",\"peer_id\":\"test\"}";
         const string History = "\"a\":{\"peer_id\":\"p2\",\"message\":\"hi\"},\"b\":{\"peer_id\":\"p2\",\"message\":\"yo\"}";
 
         // The singleton binds UDP 9876 for the life of this process; free it for the child processes.
@@ -65,7 +66,7 @@ namespace Alpha4.Tests
                 }
                 client.ReceiveTimeout = 5000;
                 NetworkStream stream = client.GetStream();
-                stream.Write(Encoding.ASCII.GetBytes("{\"command\":\"hello\",\"peer_id\":\"test\"}"));
+                stream.Write(Encoding.ASCII.GetBytes(TestHello));
                 return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
             }
         }
@@ -78,7 +79,7 @@ namespace Alpha4.Tests
             {
                 using UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
                 udp.Client.ReceiveTimeout = 500;
-                byte[] hello = Encoding.ASCII.GetBytes("{\"command\":\"hello\",\"peer_id\":\"test\"}");
+                byte[] hello = Encoding.ASCII.GetBytes(TestHello);
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 string? reply = null;
                 for (int i = 0; i < 40 && reply == null; i++)
@@ -159,7 +160,7 @@ namespace Alpha4.Tests
                 using TcpClient client = new TcpClient();
                 client.Connect((IPEndPoint)server.LocalEndpoint);
                 using TcpClient accepted = server.AcceptTcpClient();
-                client.GetStream().Write(Encoding.ASCII.GetBytes("{\"command\":\"hello\",\"peer_id\":\"test\"}"));
+                client.GetStream().Write(Encoding.ASCII.GetBytes(TestHello));
                 await Discovery().HandleClientAsync(accepted);
                 Assert.Equal(History, new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd());
             }
