@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -104,12 +105,12 @@ namespace Alpha4
                             udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length,
                                 new IPEndPoint(IPAddress.Parse(broadcastAddress), 9876));
                             // Ten receivers all read the same broadcast socket, so each reply is
-                            // taken by one thread; threads that get no reply stay blocked.
+                            // taken by one thread; those that get no reply give up after 5 s.
                             int n_of_responses = 10;
                             Thread[] threads = new Thread[n_of_responses];
                             for (int i = 0; i < n_of_responses; i++)
                             {
-                                threads[i] = new Thread(() => { waitForBroadcastResponses(); });
+                                threads[i] = new Thread(() => { waitForBroadcastResponses(cts.Token); });
                                 threads[i].Start();
                             }
 
@@ -126,11 +127,11 @@ namespace Alpha4
             }
         }
 
-        private async Task waitForBroadcastResponses()
+        private async Task waitForBroadcastResponses(CancellationToken token)
         {
-            // The address is only a placeholder; Receive overwrites it with the sender.
-            IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876);
-            byte[] receiveBytes = udpBroadcast.Receive(ref remoteIpEndPoint);
+            UdpReceiveResult received = await udpBroadcast.ReceiveAsync(token);
+            IPEndPoint remoteIpEndPoint = received.RemoteEndPoint;
+            byte[] receiveBytes = received.Buffer;
             Console.WriteLine($"Received on Status from {remoteIpEndPoint} : " +
                               $"{Encoding.ASCII.GetString(receiveBytes, 0, receiveBytes.Length)}" +
                               $" Line 74");
@@ -182,7 +183,7 @@ namespace Alpha4
                 {
                     // Sends the stored history as it was received, without outer braces; it is
                     // empty until some hello has succeeded.
-                    byte[] responseData = Encoding.ASCII.GetBytes(Messages.Value);
+                    byte[] responseData = Encoding.UTF8.GetBytes(Messages.Value);
                     Console.WriteLine("**********TCP data sent status ok**********");
                     
                     await stream.WriteAsync(responseData, 0, responseData.Length);
@@ -213,12 +214,9 @@ namespace Alpha4
                     Console.WriteLine("#############TCP Hello Sent###########");
                     await stream.WriteAsync(data, 0, data.Length);
                     
-                    data = new byte[1024];
-                   // Only the first read of up to 1024 bytes is kept, so longer histories arrive
-                   // cut off and then fail to parse.
-                   int bytesRead = await stream.ReadAsync(data, 0, data.Length);
-
-                    string response = Encoding.ASCII.GetString(data, 0, bytesRead);
+                    // Reads until the peer closes the connection, so a long or split history
+                    // arrives whole.
+                    string response = await new StreamReader(stream, Encoding.UTF8).ReadToEndAsync();
                     
                     Console.WriteLine(response);
                     // The response has to be the inside of a JSON object without braces; otherwise
@@ -235,11 +233,13 @@ namespace Alpha4
             Console.WriteLine("TEST END TCP Hello...");
         }
         /// <summary>
-        /// Closes only udpServer and the tracked TCP clients; nothing is ever added to tcpClients.
+        /// Closes the UDP clients and the tracked TCP clients; nothing is ever added to tcpClients.
         /// </summary>
         public void Close()
         {
             udpServer.Close();
+            udpBroadcast.Close();
+            udpListener.Close();
             foreach (var client in tcpClients)
             {
                 client.Close();
@@ -274,8 +274,9 @@ namespace Alpha4
         
         public void HandleTCPHandshake()
         {
-            Socket tcpServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            using Socket tcpServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
+            tcpServer.Bind(new IPEndPoint(IPAddress.Any, 9876));
             tcpServer.Listen(10);
 
             Console.WriteLine($"TCP socket listening on {tcpServer.LocalEndPoint}");
@@ -290,7 +291,7 @@ namespace Alpha4
                     // I Wait for TCP connection
                     Console.WriteLine("Waiting for TCP connection");
 
-                    Socket connectedTCP = tcpServer.Accept();
+                    using Socket connectedTCP = tcpServer.Accept();
 
                     IPEndPoint remoteEndPoint = (IPEndPoint)connectedTCP.RemoteEndPoint;
 
@@ -298,7 +299,14 @@ namespace Alpha4
 
                     int received = connectedTCP.Receive(data);
 
-                    Message? pom = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(data, 0, received));
+                    try
+                    {
+                        Message? pom = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(data, 0, received));
+                    }
+                    catch (JsonException ex)
+                    {
+                        Console.WriteLine($"TCP Handshake Error: {ex}");
+                    }
                 }
             }
             catch (Exception ex)

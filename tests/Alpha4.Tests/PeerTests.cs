@@ -17,7 +17,8 @@ namespace Alpha4.Tests
     public class PeerTests
     {
         const string TestHello = "{\"command\":\"hello\",\"peer_id\":\"test\"}";
-        const string History = "\"a\":{\"peer_id\":\"p2\",\"message\":\"hi\"},\"b\":{\"peer_id\":\"p2\",\"message\":\"yo\"}";
+        // Longer than one 1024-byte read, and not all ASCII.
+        static readonly string History = "\"a\":{\"peer_id\":\"p2\",\"message\":\"ahoj, jak se máš\"},\"b\":{\"peer_id\":\"p2\",\"message\":\"" + new string('y', 1100) + "\"}";
 
         // The singleton binds UDP 9876 for the life of this process; free it for the child processes.
         static UDPDiscovery Discovery()
@@ -93,6 +94,19 @@ namespace Alpha4.Tests
                 }
                 Assert.Equal("{\"status\":\"ok\",\"peer_id\":\"demo-peer1\"}", reply);
                 Assert.Equal("", AskTcp());
+
+                // A datagram more than 5 s after the last broadcast makes it broadcast again and
+                // start ten receivers; those that get no reply must not stay behind.
+                int Rebroadcast()
+                {
+                    Thread.Sleep(5500);
+                    udp.Send(hello, hello.Length, new IPEndPoint(IPAddress.Loopback, 9876));
+                    Thread.Sleep(1000);
+                    program.Refresh();
+                    return program.Threads.Count;
+                }
+                int threads = Rebroadcast();
+                Assert.InRange(Rebroadcast(), 0, threads + 4);
             }
             finally
             {
@@ -131,7 +145,7 @@ namespace Alpha4.Tests
                     NetworkStream stream = client.GetStream();
                     byte[] buffer = new byte[1024];
                     string request = Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
-                    stream.Write(Encoding.ASCII.GetBytes(history));
+                    stream.Write(Encoding.UTF8.GetBytes(history));
                     return (request, hello);
                 }
 
@@ -162,7 +176,7 @@ namespace Alpha4.Tests
                 using TcpClient accepted = server.AcceptTcpClient();
                 client.GetStream().Write(Encoding.ASCII.GetBytes(TestHello));
                 await Discovery().HandleClientAsync(accepted);
-                Assert.Equal(History, new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd());
+                Assert.Equal(History, new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd());
             }
             finally
             {
