@@ -37,7 +37,7 @@ namespace Alpha4
         /// The argument is ignored. The null check takes no lock, so two threads calling this for
         /// the first time could each build an instance.
         /// </summary>
-        public static UDPDiscovery GetInstance(CommnadMessage message = null)
+        public static UDPDiscovery GetInstance(CommandMessage message = null)
         {
             if (singletonInstance == null)
             {

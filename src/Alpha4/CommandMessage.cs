@@ -2,12 +2,12 @@ using Newtonsoft.Json;
 
 namespace Alpha4
 {
-    public class CommnadMessage
+    public class CommandMessage
     {
         /// <summary>
         /// Both values default to null; serialization then writes them as JSON null.
         /// </summary>
-        public CommnadMessage(string command = null, string peerId = null)
+        public CommandMessage(string command = null, string peerId = null)
         {
             this.Command = command;
             this.PeerId = peerId;
