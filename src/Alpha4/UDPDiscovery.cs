@@ -301,7 +301,7 @@ namespace Alpha4
 
                     try
                     {
-                        Message? pom = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(data, 0, received));
+                        Message? handshake = JsonConvert.DeserializeObject<Message>(Encoding.UTF8.GetString(data, 0, received));
                     }
                     catch (JsonException ex)
                     {
