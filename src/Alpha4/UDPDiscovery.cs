@@ -210,9 +210,8 @@ namespace Alpha4
                 
                 using (NetworkStream stream = tcpClient.GetStream())
                 {
-                    byte[] data = Encoding.ASCII.GetBytes("{\"command\":\"hello\",\"peer_id\":\"demo-peer1\"}");
                     Console.WriteLine("#############TCP Hello Sent###########");
-                    await stream.WriteAsync(data, 0, data.Length);
+                    await stream.WriteAsync(discoveryBroadcast, 0, discoveryBroadcast.Length);
                     
                     // Reads until the peer closes the connection, so a long or split history
                     // arrives whole.
