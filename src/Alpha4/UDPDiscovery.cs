@@ -253,10 +253,9 @@ namespace Alpha4
                 string message = Encoding.ASCII.GetString(buffer, 0, bytesRead);
                 Console.WriteLine("Received: " + message);
 
-                DateTimeOffset now = DateTimeOffset.UtcNow;
                 // Unix time in milliseconds serves as the message id, so two messages in the same
                 // millisecond share an id.
-                long currentTimeMillis = now.ToUnixTimeMilliseconds();
+                long currentTimeMillis = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 try
                 {
                     byte[] responseData = Encoding.ASCII.GetBytes($"{{\"command\":\"new_message\",\"message_id\":\"{currentTimeMillis}\",\"message\":\"test zprava demo\"}}");
