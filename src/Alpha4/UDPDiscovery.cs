@@ -286,7 +286,7 @@ namespace Alpha4
             {
                 while (true)
                 {
-                    // I Wait for TCP connection
+                    // Wait for TCP connection
                     Console.WriteLine("Waiting for TCP connection");
 
                     using Socket connectedTCP = tcpServer.Accept();
